@@ -6,6 +6,8 @@ namespace Basic_Beltero_Sample
 
     using Beltero;
 
+    using Message = Beltero.Message;
+
     /// <summary>
     /// This sample shows basic Beltero usage.
     /// </summary>
@@ -169,8 +171,8 @@ namespace Basic_Beltero_Sample
 
                     // prepare the pin 13 LED for use
                     arduino.Post(FirmataRequestMessageFormatter.GenerateSetPinModeRequest(
-                        pin: 13,
-                        mode: PinMode.DigitalOutput));
+                        pinNumber: 13,
+                        state: PinMode.DigitalOutput));
 
                     // flash the LED: 10 blinks, 500 ms per blink cycle
                     for (int i = 0; i < 20; i++)
@@ -222,7 +224,7 @@ namespace Basic_Beltero_Sample
                     // Send the command to configure digital pin 3 as a servo pin
                     // then set the servo's minimum pulse, maximum pulse, and angle
                     // parameters.
-                    byte[] data = FirmataRequestMessageFormatter.GenerateSetPinModeRequest(pin: 3, mode: PinMode.Servo);
+                    byte[] data = FirmataRequestMessageFormatter.GenerateSetPinModeRequest(pinNumber: 3, state: PinMode.Servo);
                     Console.WriteLine("Posting pin mode request.");
                     arduino.Post(data);
 

@@ -76,5 +76,29 @@ namespace Beltero
             // next 7 in the second.
             return new[] { (byte)(0x90 | portNumber), (byte)valueBytes[0], (byte)valueBytes[1] };
 	    }
+
+        /// <summary>
+        /// Each number is split into two 7-bit bytes. Example: pin 3, pulses 400 and 1500, angle
+        /// 24 give F0 70 03 10 03 5C 0B 18 00 F7.
+        /// </summary>
+        public static byte[] GenerateServoConfigRequest(int pinNumber, int minPulse, int maxPulse, int angle)
+        {
+            var minPulseBytes = minPulse.ToTwo7BitBytes();
+            var maxPulseBytes = maxPulse.ToTwo7BitBytes();
+            var angleBytes = angle.ToTwo7BitBytes();
+
+            return new[] { START_SYSEX, (byte)0x70, (byte)pinNumber,
+                           minPulseBytes[0], minPulseBytes[1], maxPulseBytes[0], maxPulseBytes[1],
+                           angleBytes[0], angleBytes[1], END_SYSEX };
+        }
+
+        /// <summary>
+        /// Firmata moves a servo with the analog message on its pin. Example: pin 3, angle 90
+        /// gives E3 5A 00.
+        /// </summary>
+        public static byte[] GenerateServoPositionRequest(int pinNumber, int angle)
+        {
+            return GenerateAnalogWriteRequest(pinNumber, angle);
+        }
     }
 }

@@ -31,8 +31,8 @@ namespace Beltero.Message
             if (message[message.GetUpperBound(0)] != 0xF7)
                 throw new FormatException(string.Format("Message was not in expected format. "
                                                         + "Expected: message[{0}] = {1}",
-                                                         message.GetLowerBound(0),
-                                                         ResponseMessageType.ProtocolVersion.ToString("X")));
+                                                         message.GetUpperBound(0),
+                                                         "F7"));
 
 			MajorVersion = message[2];
 			MinorVersion = message[3];
