@@ -72,7 +72,7 @@ namespace Basic_Beltero_Sample
                     arduino.Connect();
                     Console.Write(
                         "Attempt to connect to Arduino was {0}.{1}",
-                        arduino.IsConnected ? "successful." : "unsuccessful.",
+                        arduino.IsConnected ? "successful" : "unsuccessful",
                         Environment.NewLine);
                 }
             }
