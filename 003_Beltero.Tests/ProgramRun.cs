@@ -53,15 +53,11 @@ namespace Beltero.Tests
         }
 
         /// <summary>
-        /// Waits up to the timeout for a line that starts with the text.
+        /// Waits up to ten seconds for the program to have printed the count of lines.
         /// </summary>
-        public bool WaitForLine(string start, int seconds = 10)
+        public bool WaitForLines(int count)
         {
-            var deadline = DateTime.Now.AddSeconds(seconds);
-            while (!Lines.Any(line => line.StartsWith(start)) && DateTime.Now < deadline)
-                Thread.Sleep(10);
-
-            return Lines.Any(line => line.StartsWith(start));
+            return SpinWait.SpinUntil(() => Lines.Count >= count, 10000);
         }
 
         /// <summary>

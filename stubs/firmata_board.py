@@ -133,8 +133,10 @@ class Board:
         pin, value = map(int, line[1:].split())
         if line.startswith("A"):
             self.readings[pin] = value
+            say("analog pin %d reads %d" % (pin, value))
         elif line.startswith("D"):
             self.inputs = self.inputs | (1 << pin) if value else self.inputs & ~(1 << pin)
+            say("input pin %d %s" % (pin, "HIGH" if value else "LOW"))
             self.report_digital()
 
     def run(self, child):
@@ -146,16 +148,16 @@ class Board:
         next_sample = time.monotonic()
         while child is None or child.poll() is None:
             events = dict(poller.poll(max(0.0, next_sample - time.monotonic()) * 1000))
-            if events.get(self.master, 0) & select.POLLIN:
+            port_events = events.get(self.master, 0)
+            if port_events & select.POLLIN:
                 try:
                     self.feed(os.read(self.master, 4096))
                 except OSError:
                     pass
-            if events.get(self.master, 0) & select.POLLHUP:
-                # Nothing holds the port open: forget modes and reports, and send nothing.
+            if port_events & select.POLLHUP:
+                # Nothing holds the port open: forget modes and reports, so nothing is sent.
                 self.reset()
                 time.sleep(0.01)
-                continue
             if stdin in events:
                 chunk = os.read(stdin, 4096)
                 if not chunk:

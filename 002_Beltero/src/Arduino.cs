@@ -21,14 +21,14 @@ namespace Beltero
 	/// </summary>
 	public class Arduino : IDisposable
 	{
-		private readonly List<byte> _analogPinValue = new List<byte>(6);
+		private readonly List<int> _analogPinValue = new List<int>(6);
 
 	    /// <summary>
-	    /// Port 0 owns bits 0-6 and port 1 bits 7-13 of the 14-bit pin state, matching the two
-	    /// 7-bit data bytes of a digital report.
+	    /// Port 0 owns bits 0-7 and port 1 bits 8-15 of the pin state: pin n is bit n, and a port
+	    /// carries 8 pins.
 	    /// </summary>
-	    private const int PORT_0_MASK = 0x7F;
-        private const int PORT_1_MASK = 0x3F80;
+	    private const int PORT_0_MASK = 0xFF;
+        private const int PORT_1_MASK = 0xFF00;
 	
         private const int AUTODETECT_TIMEOUT_SECONDS = 5;
 
@@ -169,7 +169,7 @@ namespace Beltero
         /// <param name="message">The FirmataMessage information that was received.</param>
 		protected virtual void OnUnknownMessageReceived(FirmataMessage message)
 		{
-		    Logger.LogInfo("Arduino", string.Format("OnUnknownMessageReceived: {0}", message.GetRawMessage()));
+		    Logger.LogInfo("Arduino", string.Format("OnUnknownMessageReceived: {0}", message.GetRawMessage().ToHexString()));
 
             if (UnknownMessageReceived != null)
                 UnknownMessageReceived(this, new FirmataEventArgs(message));
@@ -186,6 +186,11 @@ namespace Beltero
             if (message == null) 
                 return;
 
+            // Keeps the pin's latest reading for GetAnalogValue.
+            while (_analogPinValue.Count <= message.Pin)
+                _analogPinValue.Add(0);
+            _analogPinValue[message.Pin] = message.Value;
+
             if (AnalogPinReportReceived != null)
 				AnalogPinReportReceived(this, new FirmataEventArgs(message));
 		}
@@ -198,9 +203,9 @@ namespace Beltero
         { 
             Logger.LogInfo("Arduino", string.Format("OnDigitalPortReportReceived: {0}", message));
 
-            // Port 0 keeps bits 0-6; any other port number keeps bits 7-13.
+            // The report replaces its port's bits and keeps the other port's.
             var mask = (message.Port == 0 ? PORT_0_MASK : PORT_1_MASK);
-            DigitalPinState = new BitVector32(DigitalPinState.Data & mask);
+            DigitalPinState = new BitVector32((DigitalPinState.Data & ~mask) | ((message.Value << (8 * message.Port)) & mask));
             if (DigitalPortReportReceived != null)
                 DigitalPortReportReceived(this, new FirmataEventArgs(message));
 		}
@@ -225,9 +230,9 @@ namespace Beltero
             {
                 Logger.LogInfo(string.Format("Proecessing Serial Data: {0}", data.ToHexString()));
 
-                // Matches the whole first byte, so E0 and 90 are decoded only for analog pin 0 and
-                // digital port 0. Other pins and ports go to UnknownMessageReceived.
-                switch (data[0])
+                // Analog and digital reports are matched on the command nibble, whose low nibble is
+                // the pin or port; F0 and the other system bytes are matched whole.
+                switch (data[0] < 0xF0 ? data[0] & 0xF0 : data[0])
 				{
 					case 0xF0:
                         OnFirmataVersionReportReceived(new FirmataVersionReport(data));
@@ -288,8 +293,8 @@ namespace Beltero
 
 		public int GetAnalogValue(int pinNumber)
 		{
-			// Throws ArgumentOutOfRangeException unless the list already holds an entry for
-			// pinNumber.
+			// Throws ArgumentOutOfRangeException until a report for pinNumber or a higher pin has
+			// been received.
 			return _analogPinValue[pinNumber];
 		}
 
@@ -338,7 +343,7 @@ namespace Beltero
 			    }
 			    else
 			    {
-					Logger.LogWarning("Arduino", "Attempt to open serial port that is already open [" + SerialPort.PortName + "]");
+					Logger.LogWarning("Arduino", "Attempt to close serial port that is not open [" + SerialPort.PortName + "]");
 			    }
             }
 		}
@@ -355,6 +360,9 @@ namespace Beltero
 
             // Blocking write. Callers build the bytes with FirmataRequestMessageFormatter.
             SerialPort.Write(message, 0, message.Length);
+
+            if (MessagePosted != null)
+                MessagePosted(this, new FirmataEventArgs(new FirmataMessage(message)));
         }
 
         public void Dispose()

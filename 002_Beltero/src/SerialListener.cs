@@ -165,6 +165,8 @@ namespace Beltero
                     // [START_SYSEX]
                     // Note: Sysex messages range in length from 5 to any number of bytes.
                     case 0xF0: 
+                        // A basic packet still buffered is handed on before the sysex starts.
+                        HandOnBasicPacket();
                         _inSysex = true;
 
                         // Add this byte to our message buffer.
@@ -195,12 +197,9 @@ namespace Beltero
                         else
                         {
                             // Not currently processing a sysex message.
-                            if (IsCommandByte(b) && _local.Count > 0)
+                            if (IsCommandByte(b))
                             {
-                                LogInfo("We've got a basic packet: {0}", _local.ToArray().ToHexString());
-                                OnPacketReceived(new FirmataMessage(_local.ToArray()));
-
-                                _local.Clear();
+                                HandOnBasicPacket();
                             }
                             // We're starting a new message, so, add this byte to
                             // our message buffer.
@@ -210,6 +209,17 @@ namespace Beltero
                 }
 	        }
 		}
+
+        private void HandOnBasicPacket()
+        {
+            if (_local.Count == 0)
+                return;
+
+            LogInfo("We've got a basic packet: {0}", _local.ToArray().ToHexString());
+            OnPacketReceived(new FirmataMessage(_local.ToArray()));
+
+            _local.Clear();
+        }
 
         private static bool IsCommandByte(byte current)
 		{
