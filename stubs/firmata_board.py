@@ -6,9 +6,9 @@ printing one line for each thing it does.
     firmata_board.py PATH [COMMAND...]
 
 With a COMMAND it runs it and ends when it ends. Without one it runs until its standard input
-closes, reading a reading a line: 'A3 700' sets analog pin 3 to 700, 'D2 1' sets input pin 2 high.
-Like a board that resets when its port is opened again, it forgets modes and reports when the
-port is closed.
+closes, taking a reading from each line: 'A3 700' sets analog pin 3 to 700, 'D2 1' sets input
+pin 2 high. Like a board that resets when its port is opened again, it forgets modes and
+reports when the port is closed.
 """
 import os
 import select
