@@ -319,8 +319,10 @@ namespace Beltero
                     SerialPort.Open();
                 }
 
-                // Every call creates and starts a fresh listener and subscribes ProcessSerialData,
-                // even when the port was already open.
+                // Every call replaces the listener with a fresh, started one that subscribes
+                // ProcessSerialData, even when the port was already open.
+                if (_serialListener != null)
+                    _serialListener.Dispose();
                 _serialListener = new SerialListener(SerialPort, true);
                 _serialListener.PacketReceived += (s, e) => ProcessSerialData(e.Data.GetRawMessage());
             }

@@ -58,20 +58,22 @@ namespace Beltero
                 {				
                     Arduino.Logger.LogInfo("ArduinoFinder", "We've cancelled a task. Coolness.");
                     innerTasks.Remove(t);
+                    continue;
                 }
 
                 if (!t.IsCompleted)
                     continue;
 
                 Arduino.Logger.LogInfo("ArduinoFinder", string.Format("Saving a result- Invalid:{0}", t.Result.Invalid));
-                _portReport.Add(t.Result);
+                lock (_portReport)
+                    _portReport.Add(t.Result);
                 innerTasks.Remove(t);
             }
         }
 
         /// <summary>
         /// Spins for up to the timeout. On timeout it cancels every probe and returns whatever has
-        /// been gathered so far. The returned list is the internal one, and Dispose clears it.
+        /// been gathered so far. The returned list is a copy, so later results do not change it.
         /// </summary>
         public List<PortReport> GetPortList(TimeSpan timeout)
         {
@@ -92,7 +94,8 @@ namespace Beltero
             }
 
             Arduino.Logger.LogInfo("ArduinoFinder", "Done waiting for port list.");
-            return _portReport;
+            lock (_portReport)
+                return _portReport.ToList();
 
         }
 
