@@ -172,7 +172,7 @@ namespace Basic_Beltero_Sample
                     // prepare the pin 13 LED for use
                     arduino.Post(FirmataRequestMessageFormatter.GenerateSetPinModeRequest(
                         pinNumber: 13,
-                        state: PinMode.DigitalOutput));
+                        mode: PinMode.DigitalOutput));
 
                     // flash the LED: 10 blinks, 500 ms per blink cycle
                     for (int i = 0; i < 20; i++)
@@ -224,7 +224,7 @@ namespace Basic_Beltero_Sample
                     // Send the command to configure digital pin 3 as a servo pin
                     // then set the servo's minimum pulse, maximum pulse, and angle
                     // parameters.
-                    byte[] data = FirmataRequestMessageFormatter.GenerateSetPinModeRequest(pinNumber: 3, state: PinMode.Servo);
+                    byte[] data = FirmataRequestMessageFormatter.GenerateSetPinModeRequest(pinNumber: 3, mode: PinMode.Servo);
                     Console.WriteLine("Posting pin mode request.");
                     arduino.Post(data);
 

@@ -102,8 +102,8 @@ namespace Beltero
             using (var finder = new ArduinoFinder())
             {
                 Logger.LogInfo("Arduino", "Polling has begun.");
-                var possiblesReports = finder.GetPortList(TimeSpan.FromSeconds(AUTODETECT_TIMEOUT_SECONDS)).Where(port => !port.Invalid);
-                var report = possiblesReports.FirstOrDefault();
+                var possibleReports = finder.GetPortList(TimeSpan.FromSeconds(AUTODETECT_TIMEOUT_SECONDS)).Where(port => !port.Invalid);
+                var report = possibleReports.FirstOrDefault();
                 if(report != null)
                 {
                     Logger.LogInfo("Arduino", string.Format("Arduino found: {0}", report));
@@ -253,15 +253,15 @@ namespace Beltero
             }
             catch (Exception ex)
             {
-                var e = new StringBuilder();
-                e.AppendFormat("ERROR {0} [ ", ex);
+                var sb = new StringBuilder();
+                sb.AppendFormat("ERROR {0} [ ", ex);
                 foreach (var b in data)
                 {
-                    e.AppendFormat("{0:X} ", b);
+                    sb.AppendFormat("{0:X} ", b);
                 }
-                e.Append("]");
+                sb.Append("]");
 
-                Logger.LogWarning(e.ToString());
+                Logger.LogWarning(sb.ToString());
             }
         
         }

@@ -30,8 +30,8 @@ namespace Beltero
         {
             // Each lambda captures its own port name and the shared token. Cancelling the shared
             // source stops probes that have not started and ends the wait loops of running ones.
-            var taskList = SerialPort.GetPortNames().Select(autoCapturedPortVariable => new { capturedPortName = autoCapturedPortVariable, token = _cancellationTokenSource.Token })
-                                                    .Select(t => Task<PortReport>.Factory.StartNew(() => QueryPort(t.capturedPortName, t.token), t.token)).ToList();
+            var token = _cancellationTokenSource.Token;
+            var taskList = SerialPort.GetPortNames().Select(portName => Task<PortReport>.Factory.StartNew(() => QueryPort(portName, token), token)).ToList();
 
             // Results are gathered on a separate task so the constructor returns at once;
             // GetPortList waits on it.

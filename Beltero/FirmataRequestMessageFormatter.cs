@@ -35,10 +35,10 @@ namespace Beltero
             return new[] { (byte)0xFF };
         }
 
-        public static byte[] GenerateSetPinModeRequest(int pinNumber, PinMode state)
+        public static byte[] GenerateSetPinModeRequest(int pinNumber, PinMode mode)
         {
             // Pin and mode are cast straight to bytes, so both must fit in 0-255.
-            return new[] { (byte)0xF4, (byte)pinNumber, (byte)state };
+            return new[] { (byte)0xF4, (byte)pinNumber, (byte)mode };
         }
 
         public static byte[] GenerateProtocolVersionRequest()

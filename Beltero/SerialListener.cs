@@ -26,7 +26,7 @@ namespace Beltero
 
         private Task _monitorTask;
 
-        private readonly List<byte> _local = new List<byte>();
+        private readonly List<byte> _messageBuffer = new List<byte>();
 
         private bool _inSysex;
 
@@ -170,7 +170,7 @@ namespace Beltero
                         _inSysex = true;
 
                         // Add this byte to our message buffer.
-                        _local.Add(b);
+                        _messageBuffer.Add(b);
                         break;
 
                     // [END_SYSEX]
@@ -179,12 +179,12 @@ namespace Beltero
                         _inSysex = false;
 
                         // Add this byte to our message buffer.
-                        _local.Add(b);
+                        _messageBuffer.Add(b);
 
-                        LogInfo("We've got a sysex packet: {0}", _local.ToArray().ToHexString());
-                        OnPacketReceived(new FirmataMessage(_local.ToArray()));
+                        LogInfo("We've got a sysex packet: {0}", _messageBuffer.ToArray().ToHexString());
+                        OnPacketReceived(new FirmataMessage(_messageBuffer.ToArray()));
 
-                        _local.Clear();
+                        _messageBuffer.Clear();
                         break;
 
                     default:
@@ -192,7 +192,7 @@ namespace Beltero
                         {
                             // We are currently parsing a sysex message. So, add this 
                             // byte to our message buffer.
-                            _local.Add(b);
+                            _messageBuffer.Add(b);
                         }
                         else
                         {
@@ -203,7 +203,7 @@ namespace Beltero
                             }
                             // We're starting a new message, so, add this byte to
                             // our message buffer.
-                            _local.Add(b);
+                            _messageBuffer.Add(b);
                         }
                         break;
                 }
@@ -212,13 +212,13 @@ namespace Beltero
 
         private void HandOnBasicPacket()
         {
-            if (_local.Count == 0)
+            if (_messageBuffer.Count == 0)
                 return;
 
-            LogInfo("We've got a basic packet: {0}", _local.ToArray().ToHexString());
-            OnPacketReceived(new FirmataMessage(_local.ToArray()));
+            LogInfo("We've got a basic packet: {0}", _messageBuffer.ToArray().ToHexString());
+            OnPacketReceived(new FirmataMessage(_messageBuffer.ToArray()));
 
-            _local.Clear();
+            _messageBuffer.Clear();
         }
 
         private static bool IsCommandByte(byte current)
