@@ -65,7 +65,7 @@ namespace Beltero
             var valueBytes = value.ToTwo7BitBytes();
 
             // Example: pin 9, value 255 gives E9 7F 01.
-            return new[] { (byte)(0xE0 | pinNumber), (byte)valueBytes[0], (byte)valueBytes[1] };
+            return new[] { (byte)(0xE0 | pinNumber), valueBytes[0], valueBytes[1] };
         }
 
 	    public static byte[] GenerateDigitalWriteRequest(int portNumber, int value)
@@ -74,7 +74,7 @@ namespace Beltero
 
             // The value is a 14-bit port bitmask: the low 7 bits go in the first data byte, the
             // next 7 in the second.
-            return new[] { (byte)(0x90 | portNumber), (byte)valueBytes[0], (byte)valueBytes[1] };
+            return new[] { (byte)(0x90 | portNumber), valueBytes[0], valueBytes[1] };
 	    }
 
         /// <summary>

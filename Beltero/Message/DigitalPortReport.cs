@@ -22,7 +22,7 @@ namespace Beltero.Message
 
             var controlByte = (byte)(message[0] & 0xF0);
             if (controlByte != 0x90)
-                throw new FormatException(string.Format("Message was not in expected format. Control flag mismatch.", new object[] {  }));
+                throw new FormatException("Message was not in expected format. Control flag mismatch.");
 
             Port = message[0] & 0x0F;
             // These writes change the passed array in place, which is the same array the base

@@ -20,11 +20,11 @@ namespace Beltero.Message
 		public FirmataVersionReport(byte[] message)
             : base(message)
 		{
-            if (message[0] != 0xF0)
+            if (message[0] != (byte)ResponseMessageType.SysexStart)
 			    throw new FormatException(string.Format("Message was not in expected format. "
                                                         + "Expected: message[0] = {0}",
 			                                             ResponseMessageType.SysexStart.ToString("X")));
-            if (message[1] != 0x79)
+            if (message[1] != (byte)ResponseMessageType.ProtocolVersion)
 		        throw new FormatException(string.Format("Message was not in expected format. "
                                                         + "Expected: message[1] = {0}",
                                                          ResponseMessageType.ProtocolVersion.ToString("X")));
