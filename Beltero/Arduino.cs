@@ -228,7 +228,7 @@ namespace Beltero
         {
             try
             {
-                Logger.LogInfo(string.Format("Proecessing Serial Data: {0}", data.ToHexString()));
+                Logger.LogInfo(string.Format("Processing Serial Data: {0}", data.ToHexString()));
 
                 // Analog and digital reports are matched on the command nibble, whose low nibble is
                 // the pin or port; F0 and the other system bytes are matched whole.

@@ -216,7 +216,7 @@ namespace Beltero
 
 			if (disposing)
 			{
-                // Cancel tasks is they haven't finished running
+                // Cancel tasks if they haven't finished running
                   if (!_cancellationTokenSource.Token.IsCancellationRequested)
                   {
                       _cancellationTokenSource.Cancel();
